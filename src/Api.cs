@@ -2,12 +2,46 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading.Tasks;
 
 namespace ElneLix
 {
+    [DataContract]
+    public class CreateScanReply
+    {
+        [DataMember(Name = "code", Order = 1)] public string Code;
+        [DataMember(Name = "pretty", Order = 2)] public string Pretty;
+        [DataMember(Name = "qr", Order = 3)] public string Qr;
+        [DataMember(Name = "claimUrl", Order = 4)] public string ClaimUrl;
+        // Kept as text: MainForm parses it and falls back to a fixed phrase when it doesn't parse.
+        [DataMember(Name = "expiresAt", Order = 5)] public string ExpiresAt;
+        [DataMember(Name = "message", Order = 6, EmitDefaultValue = false)] public string Message;
+    }
+
+    [DataContract]
+    public class ScanStatus
+    {
+        // Absent or null until somebody claims the code.
+        [DataMember(Name = "claimed", Order = 1, EmitDefaultValue = false)] public ScanClaim Claimed;
+        [DataMember(Name = "expired", Order = 2)] public bool Expired;
+    }
+
+    [DataContract]
+    public class ScanClaim
+    {
+        [DataMember(Name = "machineName", Order = 1, EmitDefaultValue = false)] public string MachineName;
+        [DataMember(Name = "handle", Order = 2, EmitDefaultValue = false)] public string Handle;
+    }
+
+    [DataContract]
+    public class BenchStart
+    {
+        [DataMember(Name = "nonce", Order = 1)] public string Nonce;
+    }
+
     public class ApiException : Exception
     {
         public ApiException(string m) : base(m) { }
