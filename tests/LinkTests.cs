@@ -32,8 +32,8 @@ namespace ElneLix.Tests
 
                 using (var http = new HttpClient())
                 {
-                    var form2 = new FormUrlEncodedContent(new Dictionary<string, string> { { "code", code.Text }, { "machineName", "Gaming PC" }, { "handle", "minh" } });
-                    Assert.Contains("is linked to Gaming PC", http.PostAsync(server.Url + "/en/quet", form2).Result.Content.ReadAsStringAsync().Result);
+                    var claim = new FormUrlEncodedContent(new Dictionary<string, string> { { "code", code.Text }, { "machineName", "Gaming PC" }, { "handle", "minh" } });
+                    Assert.Contains("is linked to Gaming PC", http.PostAsync(server.Url + "/en/quet", claim).Result.Content.ReadAsStringAsync().Result);
                 }
                 Ui.Until(() => Ui.All(form).Any(c => c.Visible && c.Text == "Linked to Gaming PC of @minh. You can close the app."));
             }
