@@ -289,8 +289,9 @@ namespace ElneLix
         Task<string> Run(string args)
         {
             // A token cancelled before the process starts stops it here, because the Register
-            // below would only kill a process that is already running.
-            token.ThrowIfCancellationRequested();
+            // below would only kill a process that is already running. It throws BenchCancelled,
+            // as a killed run does, so the callers' broad catches don't take a stop for a failure.
+            if (token.IsCancellationRequested) throw new BenchCancelled();
             return Task.Run(() =>
             {
                 var psi = new ProcessStartInfo(Exe, args)

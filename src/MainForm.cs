@@ -483,9 +483,10 @@ namespace ElneLix
                     {
                         // A logo that fails to load is left null, and the sheet is rendered
                         // without it rather than failing the export.
-                        if (Icon != null) sheetLogo = new Icon(Icon, new Size(256, 256)).ToBitmap();
+                        if (Icon != null) using (var big = new Icon(Icon, new Size(256, 256))) sheetLogo = big.ToBitmap();
                     }
                     catch { }
+                    using (sheetLogo)
                     using (Bitmap sheet = SheetExport.Render(rows, report.Os, DateTime.Now, sheetLogo))
                         SheetExport.Save(sheet, dialog.FileName);
                     status.ForeColor = Muted;
@@ -565,7 +566,9 @@ namespace ElneLix
         private async Task Send()
         {
             if (report == null) return;
-            sendBtn.Enabled = false;
+            // Rescanning waits for the reply, which would otherwise put the old scan's code and
+            // polling back next to the new hardware.
+            sendBtn.Enabled = rescanBtn.Enabled = false;
             sendBtn.Text = L.T("Đang gửi…", "Sending…");
             try
             {
@@ -586,6 +589,7 @@ namespace ElneLix
                 openBtn.Visible = true;
                 claimedLabel.Visible = false;
                 sendBtn.Text = L.T("Đã gửi", "Sent");
+                rescanBtn.Enabled = true;
                 // Polling starts only after a successful send. Poll, ResetSide or a closed form
                 // stops it.
                 poll.Start();
@@ -594,7 +598,7 @@ namespace ElneLix
             {
                 MessageBox.Show(this, ex.Message, L.T("Chưa gửi được", "Couldn’t send"), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 sendBtn.Text = SendLabel;
-                sendBtn.Enabled = true;
+                sendBtn.Enabled = rescanBtn.Enabled = true;
             }
         }
 
