@@ -66,7 +66,7 @@ namespace ElneLix
         private static readonly Color Ink = Color.White;
         private static readonly Color Muted = Color.FromArgb(0xB3, 0xBC, 0xD3);
         private static readonly Color Faint = Color.FromArgb(0x8F, 0x99, 0xB3);
-        private static readonly Color Lime = Color.FromArgb(0x00, 0xA6, 0xFF);
+        private static readonly Color Accent = Color.FromArgb(0x00, 0xA6, 0xFF);
         private static readonly Color Cta = Color.FromArgb(0x17, 0x69, 0xFF);
         private static readonly Color Warn = Color.FromArgb(0xE5, 0xA9, 0x3B);
 
@@ -131,7 +131,7 @@ namespace ElneLix
             {
                 Text = L.En ? "Tiếng Việt" : "English",
                 AutoSize = true,
-                LinkColor = Lime,
+                LinkColor = Accent,
                 ActiveLinkColor = Ink,
                 LinkBehavior = LinkBehavior.HoverUnderline,
                 Anchor = AnchorStyles.Top | AnchorStyles.Right,
@@ -174,14 +174,14 @@ namespace ElneLix
             qr.Size = new Size(200, 200);
             qr.Visible = false;
             codeLabel.Font = new Font(FontName, 22F, FontStyle.Bold);
-            codeLabel.ForeColor = Lime;
+            codeLabel.ForeColor = Accent;
             codeLabel.AutoSize = true;
             codeLabel.Visible = false;
             expiryLabel.ForeColor = Faint;
             expiryLabel.AutoSize = true;
             expiryLabel.MaximumSize = new Size(280, 0);
             expiryLabel.Visible = false;
-            claimedLabel.ForeColor = Lime;
+            claimedLabel.ForeColor = Accent;
             claimedLabel.Font = new Font(FontName, 11F, FontStyle.Bold);
             claimedLabel.AutoSize = true;
             claimedLabel.MaximumSize = new Size(280, 0);
@@ -539,7 +539,7 @@ namespace ElneLix
                 // The sheet now holds a benchmark row, so any code sent earlier no longer matches
                 // the data. The side panel resets and the user has to send again.
                 ResetSide();
-                benchStatus.ForeColor = Lime;
+                benchStatus.ForeColor = Accent;
                 benchStatus.Text = L.T("Đo xong. Gắn vào tài khoản để xem so sánh với trung bình của cùng mẫu CPU / card.",
                     "Done. Link to your account to compare with the average of the same CPU / card.");
             }
@@ -621,7 +621,7 @@ namespace ElneLix
                 claimedLabel.Text = L.En
                     ? "Linked to " + (st.Claimed.MachineName ?? "your machine") + (st.Claimed.Handle != null ? " of @" + st.Claimed.Handle : "") + ". You can close the app."
                     : "Đã gắn vào " + (st.Claimed.MachineName ?? "máy") + (st.Claimed.Handle != null ? " của @" + st.Claimed.Handle : "") + ". Có thể đóng phần mềm.";
-                claimedLabel.ForeColor = Lime;
+                claimedLabel.ForeColor = Accent;
                 claimedLabel.Visible = true;
                 qr.Visible = false;
                 openBtn.Visible = false;
