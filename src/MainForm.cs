@@ -532,9 +532,9 @@ namespace ElneLix
             try
             {
                 string gpuHint = report.Gpus.OrderByDescending(g => g.VramBytes ?? 0).FirstOrDefault()?.Name;
-                string benchId = await api.BenchStartAsync();
+                string nonce = await api.BenchStartAsync();
                 // The result is stored on the report itself, so a later Send includes it.
-                report.Bench = await bench.RunAsync(gpuHint, benchId, benchCts.Token);
+                report.Bench = await bench.RunAsync(gpuHint, nonce, benchCts.Token);
                 ShowSpec(report);
                 // The sheet now holds a benchmark row, so any code sent earlier no longer matches
                 // the data. The side panel resets and the user has to send again.
