@@ -79,11 +79,10 @@ namespace ElneLix
             {
                 throw new ApiException(L.T("Không kết nối được máy chủ jalrarix. Kiểm tra mạng rồi thử lại.", "Couldn’t reach the jalrarix server. Check your connection and try again."));
             }
-            CreateScanReply reply;
             var text = await res.Content.ReadAsStringAsync();
             // The body is parsed even on error statuses so that a server-provided Message can be
             // shown. A body that isn't JSON gives null.
-            reply = FromJson<CreateScanReply>(text);
+            var reply = FromJson<CreateScanReply>(text);
             if (!res.IsSuccessStatusCode || reply == null || reply.Code == null)
                 throw new ApiException(reply != null && reply.Message != null ? reply.Message : L.T("Máy chủ trả lỗi", "Server error") + " (" + (int)res.StatusCode + ").");
             return reply;

@@ -229,14 +229,13 @@ namespace ElneLix
                 throw new Exception(L.T("Không đọc được kết quả đo.", "Couldn’t read the benchmark result."));
             // Name and thread count come from the first kept row, which exists because the check
             // above passed. Threads is sent only for the CPU.
-            var d = new BenchDevice { Name = mine[0].Device.Devices[0].Name, Type = type, Scenes = scenes,
+            return new BenchDevice { Name = mine[0].Device.Devices[0].Name, Type = type, Scenes = scenes,
                 Threads = type == "CPU" ? mine[0].Device.Threads : null,
                 Runs = mine.Where(r => r.Stats?.Samples > 0 && r.Stats?.Seconds > 0).Select(r => new BenchRun
                 {
                     Scene = r.Scene?.Text, SceneChecksum = r.Scene?.Checksum,
                     Samples = r.Stats.Samples.Value, Seconds = r.Stats.Seconds.Value, TimeLimit = r.Stats.TimeLimit,
                 }).ToList() };
-            return d;
         }
 
         /// <summary>The launcher prints one JSON array on stdout; other lines (progress spinners etc.) aren't JSON.</summary>
