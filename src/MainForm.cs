@@ -439,9 +439,9 @@ namespace ElneLix
 
         private static string DiskLine(DiskInfo d)
         {
-            // Bus type 17 is treated as NVMe. Other disks are split by media type into HDD (3) or
-            // SATA SSD.
-            string bus = d.BusType == 17
+            // NVMe disks show their PCIe generation. Other disks are split by media type into HDD
+            // (3) or SATA SSD.
+            string bus = d.BusType == Scanner.BusNvme
                 ? "NVMe" + (d.PcieGen > 0 ? " Gen" + d.PcieGen : "")
                 : d.MediaType == 3 ? "HDD" : "SSD SATA";
             // Sizes use decimal units the way drives are sold. For example, 2000398934016 bytes

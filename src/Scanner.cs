@@ -90,7 +90,7 @@ namespace ElneLix
     {
         const string Cimv2 = "root\\cimv2";
         const string Storage = "root\\Microsoft\\Windows\\Storage";
-        const int BusNvme = 17;
+        internal const int BusNvme = 17;
 
         /// <summary>Never throws: MainForm awaits it unguarded, so a part that can't be read stays empty.</summary>
         public static ScanReport Scan(string agent)
