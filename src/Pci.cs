@@ -72,12 +72,12 @@ namespace ElneLix
             {
                 if (CM_Locate_DevNodeW(out uint devInst, deviceId, 0) != 0) return null;
                 if (CM_Get_Parent(out uint parentInst, devInst, 0) != 0) return null;
-                var sb = new char[512];
-                if (CM_Get_Device_IDW(parentInst, sb, sb.Length, 0) != 0) return null;
+                var buf = new char[512];
+                if (CM_Get_Device_IDW(parentInst, buf, buf.Length, 0) != 0) return null;
                 // The returned ID is NUL-terminated inside the 512-char buffer; with no terminator
                 // the whole buffer is taken.
-                int n = Array.IndexOf(sb, '\0');
-                return new string(sb, 0, n < 0 ? sb.Length : n);
+                int n = Array.IndexOf(buf, '\0');
+                return new string(buf, 0, n < 0 ? buf.Length : n);
             }
             catch { return null; }
         }
